@@ -1,11 +1,8 @@
-using Styx.Token.Definition;
-using Styx.TokenInterfaces;
 using System;
 using System.Configuration;
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
-using static Styx.Token.Definition.Constant;
 
 namespace Styx.Token.UserManager
 {

@@ -34,4 +34,16 @@ namespace Styx.Token.UserManager
     {
         public string cert_sn { get; set; }
     }
+    /// <summary>
+    /// ListOfBanks.dat, as BankList reads it.
+    /// </summary>
+    public class Banks
+    {
+        public List<Bank> banks;
+    }
+    public class Bank
+    {
+        public string name;
+        public string address;
+    }
 }

@@ -1,5 +1,4 @@
 using System.Security;
-using Styx.Token.UserManager.Services.Constants;
 
 namespace Styx.Token.UserManager.Authentication
 {

@@ -1,3 +1,4 @@
+using System;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Styx.Token.UserManager.Authentication
@@ -5,7 +6,7 @@ namespace Styx.Token.UserManager.Authentication
     /// <summary>
     /// Результат операции аутентификации токена
     /// </summary>
-    public class AuthenticationResult
+    public partial class AuthenticationResult
     {
         /// <summary>
         /// Указывает успешность операции
@@ -56,8 +57,11 @@ namespace Styx.Token.UserManager.Authentication
             return new AuthenticationResult
             {
                 IsSuccess = true,
+                Success = true,
                 TokenType = tokenType,
-                TokenSerial = serialNumber
+                TokenSerial = serialNumber,
+                TokenSerialNumber = serialNumber,
+                AuthenticationTime = DateTime.Now
             };
         }
 
@@ -72,7 +76,8 @@ namespace Styx.Token.UserManager.Authentication
             {
                 IsSuccess = false,
                 ErrorCode = errorCode,
-                ErrorMessage = errorMessage ?? GetDefaultErrorMessage(errorCode)
+                ErrorMessage = errorMessage ?? GetDefaultErrorMessage(errorCode),
+                AuthenticationTime = DateTime.Now
             };
         }
 
@@ -87,7 +92,8 @@ namespace Styx.Token.UserManager.Authentication
             {
                 IsSuccess = false,
                 ErrorCode = AuthenticationErrorCode.UserCancelled,
-                ErrorMessage = "Операция отменена пользователем"
+                ErrorMessage = "Операция отменена пользователем",
+                AuthenticationTime = DateTime.Now
             };
         }
 
