@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using Styx.Token.UserManager.Services;
+using Xunit;
+
+namespace Styx.Token.UserManager.Tests
+{
+    /// <summary>OpenSCHelper over the pkcs15-init stand-in in stubs/opensc; one test at a time.</summary>
+    public class OpenSCTests
+    {
+        private static readonly string TokenDir = Path.Combine(Path.GetTempPath(), "opensc-" + Guid.NewGuid().ToString("N"));
+
+        static OpenSCTests()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "opensc")))
+                dir = dir.Parent;
+            Environment.SetEnvironmentVariable("OPENSC_HOME", Path.Combine(dir.FullName, "stubs", "opensc"));
+            Environment.SetEnvironmentVariable("OPENSC_TOKEN_DIR", TokenDir);
+        }
+
+        private static string TempFile(string extension)
+        {
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + extension);
+            File.WriteAllBytes(path, new byte[] { 0x30, 0x82, 0x01, 0x00 });
+            return path;
+        }
+
+        [Fact]
+        public void PrepareTokenWithPfxStoresTheDataObject()
+        {
+            Assert.True(OpenSCHelper.IsOpenSCInstalled());
+            var result = OpenSCHelper.PrepareTokenWithPfxForMacOS(TempFile(".pfx"), "123456", "12345678", "My PFX");
+            Assert.True(result.Success, result.Message);
+            Assert.True(File.Exists(Path.Combine(TokenDir, "data-My PFX")));
+        }
+
+        [Fact]
+        public void ErrorsAreReportedAndBadInputNeverReachesTheTool()
+        {
+            Assert.True(OpenSCHelper.InitializeTokenForMacOS("123456", "12345678").Success);
+            var again = OpenSCHelper.CreatePkcs15Structure("123456", "12345678");
+            Assert.False(again.Success);
+            Assert.StartsWith("Ошибка pkcs15-init (код 1): ", again.Message);
+
+            Assert.Equal("PIN должен содержать минимум 6 символов", OpenSCHelper.CreatePkcs15Structure("12345", "12345678").Message);
+            Assert.Equal("PUK должен содержать минимум 8 символов", OpenSCHelper.CreatePkcs15Structure("123456", "1234567").Message);
+
+            var cert = OpenSCHelper.StoreCertificate(TempFile(".crt"), "654321");
+            Assert.False(cert.Success);
+            Assert.Contains("(код 1)", cert.Message);
+            Assert.Contains("PIN code incorrect", cert.Message);
+            Assert.True(OpenSCHelper.StorePrivateKey(TempFile(".key"), "123456", "key").Success);
+
+            Assert.StartsWith("Файл данных не найден", OpenSCHelper.StoreData("/nonexistent/x.pfx", "123456", "x").Message);
+            Assert.Equal("Метка (label) обязательна для записи данных", OpenSCHelper.StoreData(TempFile(".pfx"), "123456", null).Message);
+        }
+    }
+}
