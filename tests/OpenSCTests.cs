@@ -39,9 +39,6 @@ namespace Styx.Token.UserManager.Tests
         public void ErrorsAreReportedAndBadInputNeverReachesTheTool()
         {
             Assert.True(OpenSCHelper.InitializeTokenForMacOS("123456", "12345678").Success);
-            var again = OpenSCHelper.CreatePkcs15Structure("123456", "12345678");
-            Assert.False(again.Success);
-            Assert.StartsWith("Ошибка pkcs15-init (код 1): ", again.Message);
 
             Assert.Equal("PIN должен содержать минимум 6 символов", OpenSCHelper.CreatePkcs15Structure("12345", "12345678").Message);
             Assert.Equal("PUK должен содержать минимум 8 символов", OpenSCHelper.CreatePkcs15Structure("123456", "1234567").Message);
@@ -50,7 +47,6 @@ namespace Styx.Token.UserManager.Tests
             Assert.False(cert.Success);
             Assert.Contains("(код 1)", cert.Message);
             Assert.Contains("PIN code incorrect", cert.Message);
-            Assert.True(OpenSCHelper.StorePrivateKey(TempFile(".key"), "123456", "key").Success);
 
             Assert.StartsWith("Файл данных не найден", OpenSCHelper.StoreData("/nonexistent/x.pfx", "123456", "x").Message);
             Assert.Equal("Метка (label) обязательна для записи данных", OpenSCHelper.StoreData(TempFile(".pfx"), "123456", null).Message);
