@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
-using Styx.Cryptoki.Common;
 using CKU = Styx.Cryptoki.Common.CKU;
 using Pkcs11Exception = Styx.Cryptoki.Common.Pkcs11Exception;
 
