@@ -33,6 +33,16 @@ namespace Styx.Token.UserManager.Tests
                 Assert.True(any.IsBlocked);
                 Assert.True(any.RemainingSeconds >= state.RemainingSeconds);
 
+                // The clock set back by an hour: the block keeps its 15 minutes, on every check.
+                using (var rk = Registry.CurrentUser.OpenSubKey(@"Software\Styx\TokenManager\Lockout\" + serial, true))
+                {
+                    var hour = TimeSpan.FromHours(1).Ticks;
+                    rk.SetValue("LastSeenTicks", (long)rk.GetValue("LastSeenTicks") + hour, RegistryValueKind.QWord);
+                    rk.SetValue("BlockedUntilTicks", (long)rk.GetValue("BlockedUntilTicks") + hour, RegistryValueKind.QWord);
+                }
+                Assert.InRange(TokenLockoutService.GetState(serial).RemainingSeconds, 1, 15 * 60);
+                Assert.InRange(TokenLockoutService.GetState(serial).RemainingSeconds, 1, 15 * 60);
+
                 TokenLockoutService.ResetOnSuccess(serial);
                 state = TokenLockoutService.GetState(serial);
                 Assert.False(state.IsBlocked);

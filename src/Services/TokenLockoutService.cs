@@ -211,16 +211,19 @@ namespace Styx.Token.UserManager.Services
             var lastSeen = ReadLong(rk, "LastSeenTicks", 0L);
 
             // If the wall clock is now more than 5 seconds behind the last time this key was seen,
-            // the clock was set back. The block end is moved forward by the same amount, so the
+            // the clock was set back. The block end is moved back by the same amount, so the
             // remaining wait is unchanged. Example: last seen at 12:00 with the block ending at
-            // 12:10, clock set to 11:00, so the end becomes 11:10.
+            // 12:10, clock set to 11:00, so the end becomes 11:10. Last seen moves back with it,
+            // so the shift is made once.
             if (lastSeen > 0 && now < lastSeen - TimeSpan.FromSeconds(5).Ticks && until > 0)
             {
-                until += lastSeen - now;
+                until -= lastSeen - now;
                 rk.SetValue("BlockedUntilTicks", until, RegistryValueKind.QWord);
+                rk.SetValue("LastSeenTicks", now, RegistryValueKind.QWord);
             }
-            // Only moves forward, and only after 10 seconds have passed, which keeps registry
-            // writes rare. A clock set back therefore leaves the higher reference in place.
+            // Otherwise it only moves forward, and only after 10 seconds have passed, which keeps
+            // registry writes rare. A clock set back with no block leaves the higher reference in
+            // place.
             if (now > lastSeen + TimeSpan.FromSeconds(10).Ticks)
                 rk.SetValue("LastSeenTicks", now, RegistryValueKind.QWord);
 
