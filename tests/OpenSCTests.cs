@@ -9,13 +9,17 @@ namespace Styx.Token.UserManager.Tests
     public class OpenSCTests
     {
         private static readonly string TokenDir = Path.Combine(Path.GetTempPath(), "opensc-" + Guid.NewGuid().ToString("N"));
+        private static readonly string Tool = Path.Combine(TokenDir + "-home", "tools", "pkcs15-init.exe");
 
+        /// <summary>OPENSC_HOME is a copy of stubs/opensc, so that a test can put another tool in its place.</summary>
         static OpenSCTests()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "opensc")))
                 dir = dir.Parent;
-            Environment.SetEnvironmentVariable("OPENSC_HOME", Path.Combine(dir.FullName, "stubs", "opensc"));
+            Directory.CreateDirectory(Path.GetDirectoryName(Tool));
+            File.Copy(Path.Combine(dir.FullName, "stubs", "opensc", "tools", "pkcs15-init.exe"), Tool);
+            Environment.SetEnvironmentVariable("OPENSC_HOME", TokenDir + "-home");
             Environment.SetEnvironmentVariable("OPENSC_TOKEN_DIR", TokenDir);
         }
 
@@ -50,6 +54,24 @@ namespace Styx.Token.UserManager.Tests
 
             Assert.StartsWith("Файл данных не найден", OpenSCHelper.StoreData("/nonexistent/x.pfx", "123456", "x").Message);
             Assert.Equal("Метка (label) обязательна для записи данных", OpenSCHelper.StoreData(TempFile(".pfx"), "123456", null).Message);
+        }
+
+        [Fact]
+        public void AToolThatWritesMuchToStderrDoesNotHang()
+        {
+            var stubTool = File.ReadAllText(Tool);
+            File.WriteAllText(Tool, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x >&2\necho erased\n");
+            try
+            {
+                var erase = System.Threading.Tasks.Task.Run(() => OpenSCHelper.EraseToken());
+                Assert.True(erase.Wait(TimeSpan.FromSeconds(30)));
+                Assert.True(erase.Result.Success);
+                Assert.Equal("erased\n", erase.Result.Message);
+            }
+            finally
+            {
+                File.WriteAllText(Tool, stubTool);
+            }
         }
     }
 }

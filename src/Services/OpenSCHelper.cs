@@ -22,7 +22,7 @@ namespace Styx.Token.UserManager.Services
         {
             @"C:\Program Files\OpenSC Project\OpenSC\tools",
             @"C:\Program Files (x86)\OpenSC Project\OpenSC\tools",
-            Environment.GetEnvironmentVariable("OPENSC_HOME") + @"\tools"
+            string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OPENSC_HOME")) ? null : Environment.GetEnvironmentVariable("OPENSC_HOME") + @"\tools"
         };
 
         // Пути к библиотеке OpenSC PKCS#11
@@ -30,7 +30,7 @@ namespace Styx.Token.UserManager.Services
         {
             @"C:\Program Files\OpenSC Project\OpenSC\pkcs11\opensc-pkcs11.dll",
             @"C:\Program Files (x86)\OpenSC Project\OpenSC\pkcs11\opensc-pkcs11.dll",
-            Environment.GetEnvironmentVariable("OPENSC_HOME") + @"\pkcs11\opensc-pkcs11.dll"
+            string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OPENSC_HOME")) ? null : Environment.GetEnvironmentVariable("OPENSC_HOME") + @"\pkcs11\opensc-pkcs11.dll"
         };
 
         /// <summary>
@@ -167,6 +167,10 @@ namespace Styx.Token.UserManager.Services
         {
             _logger.LogInfo("[OpenSC] Starting token initialization for macOS");
 
+            // A short PIN or PUK is refused before the token is erased.
+            if (string.IsNullOrEmpty(pin) || pin.Length < 6 || string.IsNullOrEmpty(puk) || puk.Length < 8)
+                return CreatePkcs15Structure(pin, puk);
+
             // 1. Очищаем токен
             var eraseResult = EraseToken();
             // Each step returns the first failing result as it is. Structure creation does not run
@@ -279,6 +283,13 @@ namespace Styx.Token.UserManager.Services
         {
             _logger.LogInfo("[OpenSC] Starting full token preparation for macOS with PFX");
 
+            // Bad input is refused, with the message of the step that would refuse it, before
+            // the token is erased.
+            if (string.IsNullOrEmpty(pin) || pin.Length < 6 || string.IsNullOrEmpty(puk) || puk.Length < 8)
+                return CreatePkcs15Structure(pin, puk);
+            if (!File.Exists(pfxFilePath) || string.IsNullOrEmpty(label))
+                return StoreData(pfxFilePath, pin, label);
+
             // 1. Очищаем токен
             var eraseResult = EraseToken();
             // Steps run strictly in order: erase, create structure, store PFX. The first failure
@@ -381,10 +392,10 @@ namespace Styx.Token.UserManager.Services
                     WorkingDirectory = Path.GetDirectoryName(pkcs15InitPath)
                 }))
                 {
-                    // Both streams are read to the end before the wait, so the 60 second limit
-                    // only applies once the output has closed.
-                    string output = process.StandardOutput.ReadToEnd();
-                    string error = process.StandardError.ReadToEnd();
+                    // Both streams are read at once while the process runs, so neither pipe can
+                    // fill and block it, and the 60 second limit holds.
+                    var outputTask = process.StandardOutput.ReadToEndAsync();
+                    var errorTask = process.StandardError.ReadToEndAsync();
                     // The value 60000 ms is 60 seconds. Kill only runs if the process is still
                     // alive after that.
                     process.WaitForExit(60000); // Таймаут 60 секунд
@@ -394,6 +405,8 @@ namespace Styx.Token.UserManager.Services
                         process.Kill();
                         return new OpenSCResult(false, "Таймаут выполнения команды pkcs15-init");
                     }
+                    string output = outputTask.Result;
+                    string error = errorTask.Result;
 
                     _logger.LogInfo($"[OpenSC] Exit code: {process.ExitCode}");
                     if (!string.IsNullOrWhiteSpace(output))
