@@ -46,6 +46,7 @@ namespace Styx.Token.UserManager
                     bankURL = bank.address;
                 }
             }
+            DialogResult = DialogResult.OK;
         }
 
         protected override void Dispose(bool disposing)

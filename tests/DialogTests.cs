@@ -85,11 +85,13 @@ namespace Styx.Token.UserManager.Tests
                 ok.PerformClick();
                 Assert.Null(form.selectedBank);
                 Assert.Null(form.bankURL);
+                Assert.Equal(DialogResult.None, form.DialogResult);
 
                 banks.SelectedItem = "Test Bank";
                 ok.PerformClick();
                 Assert.Equal("Test Bank", form.selectedBank);
                 Assert.Equal("https://test-bank.example.com/", form.bankURL);
+                Assert.Equal(DialogResult.OK, form.DialogResult);
             }
         }
 
