@@ -19,6 +19,9 @@ namespace Styx.Token.UserManager
         private static extern IntPtr CreateRoundRectRgn(
             int x1, int y1, int x2, int y2, int w, int h);
 
+        [DllImport("Gdi32.dll", EntryPoint = "DeleteObject")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         private PinExpiryDialog(int daysLeft, string tokenLabel)
         {
             _daysLeft = daysLeft;
@@ -167,7 +170,9 @@ namespace Styx.Token.UserManager
             // bottom edges, so the outer pixel row and column stay visible. The corners are 16 by
             // 16. This must run after ClientSize is set and the border is removed, since it reads
             // the current Width and Height.
-            Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 16, 16));
+            IntPtr hrgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 16, 16);
+            Region = Region.FromHrgn(hrgn);
+            DeleteObject(hrgn);
         }
 
         private static string Plural(int n)
@@ -210,7 +215,9 @@ namespace Styx.Token.UserManager
             // A control with zero size would get an empty region, so it is left as is. Call this
             // only after SetBounds, because the region uses the size the control has at call time.
             if (c == null || c.Width <= 0 || c.Height <= 0) return;
-            c.Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, c.Width + 1, c.Height + 1, radius, radius));
+            IntPtr hrgn = CreateRoundRectRgn(0, 0, c.Width + 1, c.Height + 1, radius, radius);
+            c.Region = Region.FromHrgn(hrgn);
+            DeleteObject(hrgn);
         }
 
         /// <summary>

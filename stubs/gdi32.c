@@ -1,6 +1,7 @@
-/* Stand-in for Gdi32.dll: CreateRoundRectRgn only. It returns a libgdiplus region (GpRegion *) of
- * the rounded rectangle, the handle that Mono's Region.FromHrgn takes. GDI+ must be started
- * first; any use of System.Drawing does that. */
+/* Stand-in for Gdi32.dll: CreateRoundRectRgn and DeleteObject only. It returns a libgdiplus
+ * region (GpRegion *) of the rounded rectangle, the handle that Mono's Region.FromHrgn copies;
+ * DeleteObject frees such a region. GDI+ must be started first; any use of System.Drawing does
+ * that. */
 #include <stddef.h>
 
 typedef struct GpPath GpPath;
@@ -12,6 +13,7 @@ extern int GdipAddPathArc(GpPath *path, float x, float y, float width, float hei
 extern int GdipClosePathFigure(GpPath *path);
 extern int GdipCreateRegionPath(GpPath *path, GpRegion **region);
 extern int GdipDeletePath(GpPath *path);
+extern int GdipDeleteRegion(GpRegion *region);
 
 /* As in GDI, the region runs from (x1, y1) up to, but not taking in, (x2, y2); w and h are the
  * width and height of the ellipse that rounds the corners. */
@@ -33,4 +35,10 @@ void *CreateRoundRectRgn(int x1, int y1, int x2, int y2, int w, int h)
         region = NULL;
     GdipDeletePath(path);
     return region;
+}
+
+/* The only objects this stand-in makes are regions. Nonzero on success, as in GDI. */
+int DeleteObject(void *object)
+{
+    return object != NULL && GdipDeleteRegion((GpRegion *)object) == 0;
 }
