@@ -154,10 +154,12 @@ namespace Styx.Token.UserManager.Services
             {
                 // CreateSubKey opens the key if it already exists. Encrypt and silent are reset to
                 // 0 on every call.
-                RegistryKey regKey = Registry.CurrentUser.CreateSubKey(Resource.ASCLIENT_REGKEY);
-                regKey.SetValue(Resource.REGKEY_VALUE_SIGNCERTNUMBST, serialNumber);
-                regKey.SetValue(Resource.REGKEY_VALUE_ENCRYPT, 0, RegistryValueKind.DWord);
-                regKey.SetValue(Resource.REGKEY_VALUE_SILENT, 0, RegistryValueKind.DWord);
+                using (RegistryKey regKey = Registry.CurrentUser.CreateSubKey(Resource.ASCLIENT_REGKEY))
+                {
+                    regKey.SetValue(Resource.REGKEY_VALUE_SIGNCERTNUMBST, serialNumber);
+                    regKey.SetValue(Resource.REGKEY_VALUE_ENCRYPT, 0, RegistryValueKind.DWord);
+                    regKey.SetValue(Resource.REGKEY_VALUE_SILENT, 0, RegistryValueKind.DWord);
+                }
             }
             catch (Exception ex)
             {

@@ -233,19 +233,24 @@ namespace Styx.Token.UserManager.Services
                 TokenHelper.SetBytes(0x00, capdu, 3);
                 TokenHelper.SetBytes(0x00, capdu, 4);
 
-                // A failed deselect is only logged, and disconnect still follows. If Transmit
-                // throws, both Disconnect and ReleaseContext are skipped.
-                _scard.Transmit(capdu, capdu.Length, recvBuff, ref rLen);
-
-                if (TokenHelper.ByteArrayToHex(recvBuff) != "9000")
+                // A failed deselect is only logged, and disconnect still follows, also when
+                // Transmit throws.
+                try
                 {
-                    _logger.Log("Error deselecting applet: " + 
-                        TokenHelper.ByteArrayToHex(recvBuff));
-                }
+                    _scard.Transmit(capdu, capdu.Length, recvBuff, ref rLen);
 
-                // The card is disconnected before its context is released.
-                _scard.Disconnect();
-                _scard.ReleaseContext();
+                    if (TokenHelper.ByteArrayToHex(recvBuff) != "9000")
+                    {
+                        _logger.Log("Error deselecting applet: " + 
+                            TokenHelper.ByteArrayToHex(recvBuff));
+                    }
+                }
+                finally
+                {
+                    // The card is disconnected before its context is released.
+                    _scard.Disconnect();
+                    _scard.ReleaseContext();
+                }
             }
             catch (Exception ex)
             {
