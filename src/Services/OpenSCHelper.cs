@@ -17,12 +17,15 @@ namespace Styx.Token.UserManager.Services
     {
         private static readonly LoggingService _logger = LoggingService.Instance;
 
+        // Declared before the two lists below, which are built from it.
+        private static readonly string OpenSCHome = Environment.GetEnvironmentVariable("OPENSC_HOME");
+
         // Пути к OpenSC на Windows
         private static readonly string[] OpenSCPaths = new[]
         {
             @"C:\Program Files\OpenSC Project\OpenSC\tools",
             @"C:\Program Files (x86)\OpenSC Project\OpenSC\tools",
-            string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OPENSC_HOME")) ? null : Environment.GetEnvironmentVariable("OPENSC_HOME") + @"\tools"
+            string.IsNullOrEmpty(OpenSCHome) ? null : OpenSCHome + @"\tools"
         };
 
         // Пути к библиотеке OpenSC PKCS#11
@@ -30,7 +33,7 @@ namespace Styx.Token.UserManager.Services
         {
             @"C:\Program Files\OpenSC Project\OpenSC\pkcs11\opensc-pkcs11.dll",
             @"C:\Program Files (x86)\OpenSC Project\OpenSC\pkcs11\opensc-pkcs11.dll",
-            string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OPENSC_HOME")) ? null : Environment.GetEnvironmentVariable("OPENSC_HOME") + @"\pkcs11\opensc-pkcs11.dll"
+            string.IsNullOrEmpty(OpenSCHome) ? null : OpenSCHome + @"\pkcs11\opensc-pkcs11.dll"
         };
 
         /// <summary>
