@@ -22,8 +22,8 @@ namespace Styx.Token.UserManager
 
             // Any read or parse failure throws out of the constructor, so the form is never
             // created.
-            string innerhtml = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + @"ListOfBanks.dat");
-            banklist = JsonConvert.DeserializeObject<Banks>(innerhtml);
+            string json = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + @"ListOfBanks.dat");
+            banklist = JsonConvert.DeserializeObject<Banks>(json);
             foreach (Bank bank in banklist.banks)
             {
                 cb_banklist.Items.Add(bank.name);
