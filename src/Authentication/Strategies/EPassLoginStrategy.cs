@@ -211,9 +211,8 @@ namespace Styx.Token.UserManager.Authentication.Strategies
                         slotData.PIN = EpassPinHashHelper.ComputeStoredPinHash(context.Pin);
                         _securityService?.SetPin(context.Pin);
 
-                        bool isDefaultPin = IsDefaultPin(context.Pin);
                         var result = AuthenticationResult.CreateSuccess(TokenType.EPass, slotData.TokenSerial);
-                        result.IsDefaultPin = isDefaultPin;
+                        result.IsDefaultPin = IsDefaultPin(context.Pin);
                         return result;
                     }
                     catch (Exception ex)
