@@ -1,6 +1,7 @@
 using System;
 using System.Management;
 using System.Runtime.InteropServices;
+using Styx.Token.UserManager.Common;
 
 namespace Styx.Token.UserManager.Services
 {
@@ -115,10 +116,10 @@ namespace Styx.Token.UserManager.Services
                 return false;
 
             // BST token part 1: PID_0000 and VID_2C97
-            bool bstPart1 = deviceInfo.Contains("PID_0000") && deviceInfo.Contains("VID_2C97");
+            bool bstPart1 = deviceInfo.Contains(TokenConstants.USB.BST.PID_1) && deviceInfo.Contains(TokenConstants.USB.BST.VID_1);
             
             // BST token part 2: PID_90CC and VID_072F
-            bool bstPart2 = deviceInfo.Contains("PID_90CC") && deviceInfo.Contains("VID_072F");
+            bool bstPart2 = deviceInfo.Contains(TokenConstants.USB.BST.PID_2) && deviceInfo.Contains(TokenConstants.USB.BST.VID_2);
 
             // Either of the two VID/PID pairs counts as a BST token.
             return bstPart1 || bstPart2;
@@ -136,8 +137,8 @@ namespace Styx.Token.UserManager.Services
 
             // CBS/JavaCard token variations
             // PID_0603 or PID_080F with VID_096E
-            return deviceInfo.Contains("PID_0603") && deviceInfo.Contains("VID_096E") ||
-                   deviceInfo.Contains("PID_080F") && deviceInfo.Contains("VID_096E");
+            return deviceInfo.Contains(TokenConstants.USB.CBS.PID_1) && deviceInfo.Contains(TokenConstants.USB.CBS.VID_1) ||
+                   deviceInfo.Contains(TokenConstants.USB.CBS.PID_2) && deviceInfo.Contains(TokenConstants.USB.CBS.VID_2);
         }
 
         /// <summary>
@@ -151,7 +152,7 @@ namespace Styx.Token.UserManager.Services
                 return false;
 
             // IXLEREN token (VID_07D4, PID_0326)
-            return deviceInfo.Contains("PID_0326") && deviceInfo.Contains("VID_07D4");
+            return deviceInfo.Contains(TokenConstants.USB.IXLEREN.PID) && deviceInfo.Contains(TokenConstants.USB.IXLEREN.VID);
         }
 
         /// <summary>
